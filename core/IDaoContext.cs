@@ -1,0 +1,5 @@
+namespace Privivio.Data;
+
+public interface IDaoContext
+{
+}

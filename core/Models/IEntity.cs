@@ -1,0 +1,8 @@
+namespace Privivio.Data.Models;
+
+public interface IEntity
+{
+    string Id { get; }
+
+    DateTime Update { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace Privivio.Data.Querying;
+
+public interface IJoinQuery
+{
+}
