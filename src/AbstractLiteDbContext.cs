@@ -1,4 +1,5 @@
 using LiteDB;
+using Nito.AsyncEx;
 using Privivio.Data.Models;
 
 namespace Privivio.Data.LiteDb;
@@ -16,6 +17,11 @@ public abstract class AbstractLiteDbContext : IDisposable, IAsyncDisposable
     }
 
     public LiteDatabase Database { get; }
+
+    /// <summary>
+    /// LiteDB keeps a transaction per thread, so the DAO runs every LiteDB call of this database on this one thread.
+    /// </summary>
+    public AsyncContextThread DatabaseThread { get; } = new();
 
     public async ValueTask DisposeAsync()
     {
@@ -41,6 +47,7 @@ public abstract class AbstractLiteDbContext : IDisposable, IAsyncDisposable
         if (disposing)
         {
             Database.Dispose();
+            DatabaseThread.Dispose();
         }
     }
 
@@ -55,5 +62,6 @@ public abstract class AbstractLiteDbContext : IDisposable, IAsyncDisposable
         {
             Database.Dispose();
         }
+        await DatabaseThread.JoinAsync();
     }
 }

@@ -50,7 +50,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
         var dbSet = Context.Set<T>();
         // LiteDB's Upsert returns false when a record with this id already existed; by then that
         // record has already been replaced, and only afterwards is the exception thrown.
-        if (!await Task.Run(() => dbSet.Upsert(entity), cancellationToken))
+        if (!await Context.DatabaseThread.Factory.StartNew(() => dbSet.Upsert(entity), cancellationToken))
         {
             throw new ArgumentException($"Can't insert {entity.Id}");
         }
@@ -64,7 +64,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
         {
             // The Upsert result is ignored here, so existing ids are replaced without error, one
             // call per record.
-            await Task.Run(() => dbSet.Upsert(entity), cancellationToken);
+            await Context.DatabaseThread.Factory.StartNew(() => dbSet.Upsert(entity), cancellationToken);
         }
     }
 
@@ -81,7 +81,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     public async Task DeleteAsync<T>(ISpecification<T> spec, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
         var dbSet = Context.Set<T>();
-        await Task.Run(() => dbSet.DeleteMany(spec.Criteria), cancellationToken);
+        await Context.DatabaseThread.Factory.StartNew(() => dbSet.DeleteMany(spec.Criteria), cancellationToken);
     }
 
     public Task DeleteByIdAsync<T>(string id, CancellationToken cancellationToken = default) where T : class, IEntity, new()
@@ -105,7 +105,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     public async Task<T> GetByIdAsync<T>(string id, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
         var dbSet = Context.Set<T>();
-        return await Task.Run(() => dbSet.FindOne(t => t.Id.Equals(id)), cancellationToken);
+        return await Context.DatabaseThread.Factory.StartNew(() => dbSet.FindOne(t => t.Id.Equals(id)), cancellationToken);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     public async Task<IReadOnlyList<T>> ListAllAsync<T>(CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
         var dbSet = Context.Set<T>();
-        return (await Task.Run(dbSet.FindAll, cancellationToken)).ToList();
+        return (await Context.DatabaseThread.Factory.StartNew(dbSet.FindAll, cancellationToken)).ToList();
     }
 
     public async Task<IReadOnlyList<T>> ListAsync<T>(ISpecification<T> spec, CancellationToken cancellationToken = default) where T : class, IEntity, new()
@@ -130,7 +130,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     public async Task<IReadOnlyList<TS>> SelectAllAsync<T, TS>(Expression<Func<T, TS>> mapper, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
         var dbSet = Context.Set<T>();
-        return (await Task.Run(dbSet.FindAll, cancellationToken)).Select(mapper.Compile()).ToList();
+        return (await Context.DatabaseThread.Factory.StartNew(dbSet.FindAll, cancellationToken)).Select(mapper.Compile()).ToList();
     }
 
     public async Task<IReadOnlyList<TS>> SelectAsync<T, TS>(ISpecification<T> spec, Expression<Func<T, TS>> mapper, CancellationToken cancellationToken = default) where T : class, IEntity, new()
@@ -181,7 +181,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     public async Task TransactionBegin(CancellationToken cancellationToken = default)
     {
         // A false return from BeginTrans is reported as an already open transaction.
-        if (!await Task.Run(() => Context.Database.BeginTrans(), cancellationToken))
+        if (!await Context.DatabaseThread.Factory.StartNew(() => Context.Database.BeginTrans(), cancellationToken))
         {
             throw new NotSupportedException("Transaction already started");
         }
@@ -189,7 +189,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
 
     public async Task TransactionCommit(CancellationToken cancellationToken = default)
     {
-        if (!await Task.Run(() => Context.Database.Commit(), cancellationToken))
+        if (!await Context.DatabaseThread.Factory.StartNew(() => Context.Database.Commit(), cancellationToken))
         {
             throw new NotSupportedException("Transaction can't be committed");
         }
@@ -207,7 +207,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
 
     public async Task TransactionRollback(CancellationToken cancellationToken = default)
     {
-        if (!await Task.Run(() => Context.Database.Rollback(), cancellationToken))
+        if (!await Context.DatabaseThread.Factory.StartNew(() => Context.Database.Rollback(), cancellationToken))
         {
             throw new NotSupportedException("Transaction can't be rollback");
         }
@@ -222,7 +222,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     {
         var dbSet = Context.Set<T>();
         SetUpdateDateOnEntity(entity);
-        await Task.Run(() => dbSet.Upsert(entity), cancellationToken);
+        await Context.DatabaseThread.Factory.StartNew(() => dbSet.Upsert(entity), cancellationToken);
     }
 
     /// <summary>
@@ -318,12 +318,12 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     }
 
     /// <summary>
-    /// Query evaluation is moved to a pool thread; the token only prevents the start, not a running
-    /// query.
+    /// The query is built on the context's database thread; the token only prevents the start, not a
+    /// running query.
     /// </summary>
     protected virtual Task<IEnumerable<T>> ApplySpecificationAsync<T>(ISpecification<T> spec, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
-        return Task.Run(() => ApplySpecification(spec), cancellationToken);
+        return Context.DatabaseThread.Factory.StartNew(() => ApplySpecification(spec), cancellationToken);
     }
 
     protected virtual IEnumerable<T> ApplySpecification<T>(ISpecification<T> spec) where T : class, IEntity, new()
