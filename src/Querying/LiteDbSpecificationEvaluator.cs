@@ -91,7 +91,7 @@ public static class LiteDbSpecificationEvaluator<T> where T: IEntity
             
            
             var genericMethod = method?.MakeGenericMethod(includeInformation.GetIncludeType());
-            query = genericMethod?.Invoke(null, [query, includeInformation]) as ILiteCollection<T>;
+            query = genericMethod?.Invoke(null, System.Reflection.BindingFlags.DoNotWrapExceptions, null, [query, includeInformation], null) as ILiteCollection<T>;
         }
 
         return query;
