@@ -48,9 +48,8 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     public async Task<T> AddAsync<T>(T entity, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
         var dbSet = Context.Set<T>();
-        // LiteDB's Upsert returns false when a record with this id already existed; by then that
-        // record has already been replaced, and only afterwards is the exception thrown.
-        if (!await Context.DatabaseThread.Factory.StartNew(() => dbSet.Upsert(entity), cancellationToken))
+        // An existing id is refused before Upsert, which would replace that record.
+        if (!await Context.DatabaseThread.Factory.StartNew(() => dbSet.FindById(entity.Id) == null && dbSet.Upsert(entity), cancellationToken))
         {
             throw new ArgumentException($"Can't insert {entity.Id}");
         }
@@ -96,10 +95,13 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
 
     public async Task<T> FirstOrDefaultAsync<T>(ISpecification<T> spec, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
-        // The caller's spec is changed in place and keeps paging with Take = 1 after this call.
+        // The caller's spec is limited to one record for this query only.
+        var (isPagingEnabled, take) = (spec.IsPagingEnabled, spec.Take);
         spec.IsPagingEnabled = true;
         spec.Take = 1;
-        return (await ApplySpecificationAsync(spec, cancellationToken)).FirstOrDefault();
+        var result = (await ApplySpecificationAsync(spec, cancellationToken)).FirstOrDefault();
+        (spec.IsPagingEnabled, spec.Take) = (isPagingEnabled, take);
+        return result;
     }
 
     public async Task<T> GetByIdAsync<T>(string id, CancellationToken cancellationToken = default) where T : class, IEntity, new()
@@ -119,7 +121,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     public async Task<IReadOnlyList<T>> ListAllAsync<T>(CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
         var dbSet = Context.Set<T>();
-        return (await Context.DatabaseThread.Factory.StartNew(dbSet.FindAll, cancellationToken)).ToList();
+        return await Context.DatabaseThread.Factory.StartNew(() => dbSet.FindAll().ToList(), cancellationToken);
     }
 
     public async Task<IReadOnlyList<T>> ListAsync<T>(ISpecification<T> spec, CancellationToken cancellationToken = default) where T : class, IEntity, new()
@@ -130,7 +132,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     public async Task<IReadOnlyList<TS>> SelectAllAsync<T, TS>(Expression<Func<T, TS>> mapper, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
         var dbSet = Context.Set<T>();
-        return (await Context.DatabaseThread.Factory.StartNew(dbSet.FindAll, cancellationToken)).Select(mapper.Compile()).ToList();
+        return (await Context.DatabaseThread.Factory.StartNew(() => dbSet.FindAll().ToList(), cancellationToken)).Select(mapper.Compile()).ToList();
     }
 
     public async Task<IReadOnlyList<TS>> SelectAsync<T, TS>(ISpecification<T> spec, Expression<Func<T, TS>> mapper, CancellationToken cancellationToken = default) where T : class, IEntity, new()
@@ -154,10 +156,13 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
 
     public async Task<TS> SelectFirstOrDefaultAsync<T, TS>(ISpecification<T> spec, Expression<Func<T, TS>> mapper, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
-        // As in FirstOrDefaultAsync, the passed spec is left limited to one record.
+        // As in FirstOrDefaultAsync, the passed spec is limited to one record for this query only.
+        var (isPagingEnabled, take) = (spec.IsPagingEnabled, spec.Take);
         spec.IsPagingEnabled = true;
         spec.Take = 1;
-        return (await ApplySpecificationAsync(spec, cancellationToken)).Select(mapper.Compile()).FirstOrDefault();
+        var result = (await ApplySpecificationAsync(spec, cancellationToken)).Select(mapper.Compile()).FirstOrDefault();
+        (spec.IsPagingEnabled, spec.Take) = (isPagingEnabled, take);
+        return result;
     }
 
     public async Task<TSelect> MinAsync<T, TSelect>(ISpecification<T> spec, Expression<Func<T, TSelect>> fieldSelector, CancellationToken cancellationToken = default) where T : class, IEntity, new()
@@ -318,12 +323,12 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     }
 
     /// <summary>
-    /// The query is built on the context's database thread; the token only prevents the start, not a
-    /// running query.
+    /// The query is built and read on the context's database thread, so it sees the writes of an open
+    /// transaction; the token only prevents the start, not a running query.
     /// </summary>
     protected virtual Task<IEnumerable<T>> ApplySpecificationAsync<T>(ISpecification<T> spec, CancellationToken cancellationToken = default) where T : class, IEntity, new()
     {
-        return Context.DatabaseThread.Factory.StartNew(() => ApplySpecification(spec), cancellationToken);
+        return Context.DatabaseThread.Factory.StartNew<IEnumerable<T>>(() => ApplySpecification(spec).ToList(), cancellationToken);
     }
 
     protected virtual IEnumerable<T> ApplySpecification<T>(ISpecification<T> spec) where T : class, IEntity, new()

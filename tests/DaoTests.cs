@@ -19,6 +19,7 @@ public class DaoTests
         Assert.Equal("Red", (await dao.GetByIdAsync<Team>("t1")).Name);
         Assert.Null(await dao.GetByIdAsync<Team>("unknown"));
         await Assert.ThrowsAsync<ArgumentException>(() => dao.AddAsync(new Team { Id = "t1", Name = "Blue" }));
+        Assert.Equal("Red", (await dao.GetByIdAsync<Team>("t1")).Name);
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using Privivio.Data.Querying;
+
 namespace Privivio.Data.LiteDb.Tests;
 
 public class TransactionTests
@@ -12,6 +14,8 @@ public class TransactionTests
         await dao.TransactionCommit();
         await dao.TransactionBegin();
         await dao.AddAsync(new Team { Id = "dropped" });
+        Assert.Equal(2, await dao.CountAsync(new Specification<Team>()));
+        Assert.Equal(2, (await dao.ListAllAsync<Team>()).Count);
         await dao.TransactionRollback();
 
         Assert.NotNull(await dao.GetByIdAsync<Team>("kept"));
