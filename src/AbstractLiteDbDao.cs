@@ -41,8 +41,8 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     {
         // The spec is evaluated before `method` sees the data, so `method` works in memory on the
         // mapped records.
-        var tmpRes = ApplySpecification(spec).Select(mapper.Compile()).AsQueryable();
-        return method.Compile()(tmpRes);
+        var mapped = ApplySpecification(spec).Select(mapper.Compile()).AsQueryable();
+        return method.Compile()(mapped);
     }
 
     public async Task<T> AddAsync<T>(T entity, CancellationToken cancellationToken = default) where T : class, IEntity, new()
@@ -265,8 +265,8 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
     {
         // Records from the first set are fetched here and wrapped for LINQ, so the joins and
         // mappings below run in memory.
-        var tmp = Context.Set<T1>().Find(joinQuery.Criteria1).AsQueryable();
-        var res = EvaluateJoinAsQueryGeneric(tmp, joinQuery);
+        var firstSet = Context.Set<T1>().Find(joinQuery.Criteria1).AsQueryable();
+        var res = EvaluateJoinAsQueryGeneric(firstSet, joinQuery);
         // A null result, from a final cast that did not match, becomes an empty list rather than
         // an error.
         return res != null ? res.ToList() : new List<TFinal>();
@@ -278,10 +278,10 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
         {
             return joinSource as IQueryable<TFinal>;
         }
-        var tmp1 = joinSource.Where(joinQuery.Criteria1);
-        var tmp2 = Context.Set<T2>().Find(joinQuery.Criteria2);
-        var tmpRes = tmp1.Join(tmp2, joinQuery.KeySelector1, joinQuery.KeySelector2, joinQuery.Mapper);
-        return EvaluateJoinAsQuery<TSelect, TFinal>(tmpRes, joinQuery.Child);
+        var firstSet = joinSource.Where(joinQuery.Criteria1);
+        var secondSet = Context.Set<T2>().Find(joinQuery.Criteria2);
+        var joined = firstSet.Join(secondSet, joinQuery.KeySelector1, joinQuery.KeySelector2, joinQuery.Mapper);
+        return EvaluateJoinAsQuery<TSelect, TFinal>(joined, joinQuery.Child);
     }
 
     private IQueryable<TFinal> EvaluateJoinAsQuery<TSelect, TFinal>(IQueryable<TSelect> joinSource, IJoinQuery joinQuery)
