@@ -300,7 +300,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
         // Only the first implemented interface with five type arguments that is assignable to
         // IJoinQuery is used, so a query type implementing more than one such interface binds to
         // whichever comes first.
-        var genericTypes = (joinQuery).GetType().GetInterfaces().FirstOrDefault(i => i.GenericTypeArguments.Length == 5 && i.IsAssignableTo(typeof(IJoinQuery)))?.GetGenericArguments();
+        var genericTypes = joinQuery.GetType().GetInterfaces().FirstOrDefault(i => i.GenericTypeArguments.Length == 5 && i.IsAssignableTo(typeof(IJoinQuery)))?.GetGenericArguments();
         if (genericTypes == null)
         {
             throw new NotSupportedException("type " + joinQuery.GetType().FullName + " is not IJoinQuery<T1,T2,Tkey,TSelect,TFinal>");
@@ -315,7 +315,7 @@ public abstract class AbstractLiteDbDao<TDbContext>(TDbContext dbContext, ILogge
 
     #region Private Methods
 
-    protected virtual void Dispose(bool dispose)
+    protected virtual void Dispose(bool disposing)
     {
         // The DAO owns its context: disposing the DAO disposes the context for every other user of
         // it. The flag is not consulted.

@@ -33,20 +33,20 @@ public static class LiteDbSpecificationEvaluator<T> where T: IEntity
 
     private static IEnumerable<T> Criteria(ISpecification<T> specification, ILiteCollection<T> query, int skip = 0,int take = int.MaxValue)
     {
-        var orderedList = specification.GetOrderByData();
-        if (orderedList != null)
+        var orderByData = specification.GetOrderByData();
+        if (orderByData != null)
         {
             // Sorting happens in memory, so every matching record is loaded first and paging is
             // applied only after the sort; otherwise a page would be sorted instead of the whole
             // result.
-            var orderedQuery = query.Find(specification.Criteria ?? (e => true), 0, int.MaxValue);
+            var matches = query.Find(specification.Criteria ?? (e => true), 0, int.MaxValue);
 
-            var result = orderedList.IsDescending
-                ? orderedQuery.OrderByDescending(orderedList.Expression.Compile())
-                : orderedQuery.OrderBy(orderedList.Expression.Compile());
+            var result = orderByData.IsDescending
+                ? matches.OrderByDescending(orderByData.Expression.Compile())
+                : matches.OrderBy(orderByData.Expression.Compile());
             
             // Apply ThenBy clauses
-            var currentOrder = orderedList.ThenByData;
+            var currentOrder = orderByData.ThenByData;
             // ThenByData forms a chain that ends at null, and each link adds the next tie-breaker
             // in order.
             while (currentOrder != null)
